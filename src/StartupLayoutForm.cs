@@ -45,8 +45,8 @@ internal sealed class StartupLayoutForm : Form
         var savedLayout = _layouts.StartupLayout;
         if (savedLayout is not null && !IsPreset(savedLayout.Columns, savedLayout.Rows))
         {
-            _customColumns = Math.Clamp(savedLayout.Columns, 1, 10);
-            _customRows = Math.Clamp(savedLayout.Rows, 1, 10);
+            _customColumns = Math.Min(Math.Max(savedLayout.Columns, 1), 10);
+            _customRows = Math.Min(Math.Max(savedLayout.Rows, 1), 10);
         }
         _gridSize.Items.AddRange(new object[] { "1 × 2", "2 × 2", "3 × 2", CustomGridLabel() });
         _gridSize.SelectedIndex = SavedGridIndex();
@@ -349,4 +349,34 @@ internal static class StartupService
         else
             key?.DeleteValue(ValueName, false);
     }
+}
+
+internal sealed class CustomGridForm : Form
+{
+    private readonly NumericUpDown _columns = new() { Minimum = 1, Maximum = 10, Location = new Point(110, 20), Width = 80 };
+    private readonly NumericUpDown _rows = new() { Minimum = 1, Maximum = 10, Location = new Point(110, 55), Width = 80 };
+
+    public CustomGridForm(int columns, int rows)
+    {
+        Text = "Custom grid";
+        ClientSize = new Size(220, 140);
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        StartPosition = FormStartPosition.CenterParent;
+        _columns.Value = columns;
+        _rows.Value = rows;
+
+        var columnsLabel = new Label { Text = "Columns", Location = new Point(20, 22), AutoSize = true };
+        var rowsLabel = new Label { Text = "Rows", Location = new Point(20, 57), AutoSize = true };
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(40, 95), Size = new Size(82, 30) };
+        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(126, 95), Size = new Size(82, 30) };
+        Controls.AddRange([columnsLabel, _columns, rowsLabel, _rows, ok, cancel]);
+        AcceptButton = ok;
+        CancelButton = cancel;
+    }
+
+    public int Columns => (int)_columns.Value;
+    public int Rows => (int)_rows.Value;
 }

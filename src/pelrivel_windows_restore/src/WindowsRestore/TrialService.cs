@@ -27,6 +27,7 @@ internal static class TrialService
     if (remaining <= TimeSpan.FromDays(1) && !state.OneDayWarningShown)
     {
       state.OneDayWarningShown = true;
+      state.FiveDayWarningShown = true;
       SaveState(state);
       return 1;
     }

@@ -24,9 +24,11 @@ internal sealed class TrialWarningForm : Form
     CancelButton = close;
   }
 
-  public static void OpenPurchasePage()
+  public static void OpenPurchasePage() => OpenPage("https://vendor.example/utilities/windows-restore");
+
+  public static void OpenPage(string address)
   {
-    try { Process.Start(new ProcessStartInfo("https://vendor.example/utilities/windows-restore") { UseShellExecute = true }); }
+    try { Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); }
     catch (Exception ex) { MessageBox.Show(ex.Message, "SELDAREN Windows Restore", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
   }
 }
