@@ -182,7 +182,7 @@ internal sealed class StartupLayoutForm : Form
                 }
         }
 
-        for (var slotIndex = 0; slotIndex < columns * rows; slotIndex++)
+        foreach (var slotIndex in Enumerable.Range(0, columns * rows))
         {
             if (covered.Contains(slotIndex)) continue;
             var span = _spans.TryGetValue(slotIndex, out var storedSpan)

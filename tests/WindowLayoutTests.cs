@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -75,5 +76,24 @@ public sealed class WindowLayoutTests
         var started = new WindowLayoutService(new JsonStorage()).GetOpenWindows().Single(window => window.ProcessName == "xclock");
         desktop.Window(TestDesktop.ProcessOf(started.Handle));
         Assert.Equal(Rectangle.FromLTRB(area.Left + area.Width / 2, area.Top, area.Right, area.Bottom), TestDesktop.Bounds(started));
+    }
+
+    [Fact]
+    public void SetupFormMovesADroppedWindowIntoItsBoxAndSavesIt()
+    {
+        using var desktop = new TestDesktop();
+        var clock = desktop.Open("xclock", 100, 100);
+        var service = new WindowLayoutService(new JsonStorage());
+        using var form = new StartupLayoutForm(service);
+        form.Show();
+        var grid = (TableLayoutPanel)typeof(StartupLayoutForm).GetField("_grid", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+
+        var drop = new DragEventArgs(new DataObject(clock), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move);
+        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid.GetControlFromPosition(1, 0), [drop]);
+        form.AcceptButton.PerformClick();
+
+        var area = Screen.PrimaryScreen.WorkingArea;
+        Assert.Equal(Rectangle.FromLTRB(area.Left + area.Width / 2, area.Top, area.Right, area.Top + area.Height / 2), TestDesktop.Bounds(clock));
+        Assert.Equal(1, Assert.Single(service.StartupLayout.Slots).SlotIndex);
     }
 }
