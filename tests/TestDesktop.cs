@@ -21,9 +21,7 @@ internal sealed class TestDesktop : IDisposable
 
     public WindowCandidate Open(string program, int left, int top)
     {
-        var process = Process.Start(program, $"-geometry 150x150+{left}+{top}");
-        _programs.Add(process);
-        return Window(process.Id);
+        return Window(Process.Start(program, $"-geometry 150x150+{left}+{top}").Id);
     }
 
     public WindowCandidate Window(int processId)
@@ -68,5 +66,7 @@ internal sealed class TestDesktop : IDisposable
     {
         foreach (var program in _programs.Where(program => !program.HasExited))
             program.Kill();
+        if (Directory.Exists(Folder))
+            Directory.Delete(Folder, true);
     }
 }
