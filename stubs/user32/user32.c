@@ -67,12 +67,17 @@ static int copy_text(const char *text, uint16_t *buffer, int size)
     return length;
 }
 
+int IsWindow(void *window)
+{
+    XWindowAttributes result;
+    return attributes(window, &result);
+}
+
 static int copy_title(void *window, uint16_t *buffer, int size)
 {
-    XWindowAttributes unused;
     unsigned long count = 0;
     char *title = NULL;
-    if (!attributes(window, &unused))
+    if (!IsWindow(window))
         return 0;
     if (!(title = (char *)property(window, "_NET_WM_NAME", XInternAtom(dpy, "UTF8_STRING", False), &count)))
         XFetchName(dpy, (Window)window, &title);
@@ -102,12 +107,6 @@ void *GetShellWindow(void)
     return NULL;
 }
 
-int IsWindow(void *window)
-{
-    XWindowAttributes result;
-    return attributes(window, &result);
-}
-
 int IsWindowVisible(void *window)
 {
     XWindowAttributes result;
@@ -117,9 +116,8 @@ int IsWindowVisible(void *window)
 void *GetWindow(void *window, unsigned int command)
 {
     const unsigned int owner_command = 4; /* GW_OWNER */
-    XWindowAttributes unused;
     Window owner = 0;
-    if (command == owner_command && attributes(window, &unused))
+    if (command == owner_command && IsWindow(window))
         XGetTransientForHint(dpy, (Window)window, &owner);
     return (void *)owner;
 }
@@ -136,9 +134,8 @@ int GetWindowText(void *window, uint16_t *buffer, int size)
 
 int GetClassName(void *window, uint16_t *buffer, int size)
 {
-    XWindowAttributes unused;
     XClassHint hint = { NULL, NULL };
-    if (!attributes(window, &unused) || !XGetClassHint(dpy, (Window)window, &hint))
+    if (!IsWindow(window) || !XGetClassHint(dpy, (Window)window, &hint))
         return 0;
     int length = copy_text(hint.res_class, buffer, size);
     XFree(hint.res_name);
@@ -149,9 +146,8 @@ int GetClassName(void *window, uint16_t *buffer, int size)
 /* X has no threads of its own to name: the process id stands for the thread too. */
 uint32_t GetWindowThreadProcessId(void *window, uint32_t *process_id)
 {
-    XWindowAttributes unused;
     unsigned long count = 0;
-    unsigned char *data = attributes(window, &unused) ? property(window, "_NET_WM_PID", XA_CARDINAL, &count) : NULL;
+    unsigned char *data = IsWindow(window) ? property(window, "_NET_WM_PID", XA_CARDINAL, &count) : NULL;
     uint32_t id = data ? (uint32_t) * (unsigned long *)data : 0;
     if (data)
         XFree(data);
@@ -177,8 +173,7 @@ int GetWindowPlacement(void *window, Placement *placement)
 
 int SetWindowPlacement(void *window, const Placement *placement)
 {
-    XWindowAttributes unused;
-    if (!attributes(window, &unused))
+    if (!IsWindow(window))
         return 0;
     XMoveResizeWindow(dpy, (Window)window, placement->left, placement->top,
         placement->right - placement->left, placement->bottom - placement->top);
