@@ -159,6 +159,12 @@ internal sealed class StartupLayoutForm : Form
         var (columns, rows) = SelectedGrid;
 
         _grid.SuspendLayout();
+        foreach (var oldCell in _grid.Controls.Cast<Control>().ToList())
+        {
+            var oldFont = oldCell.Font;
+            oldCell.Dispose();
+            oldFont.Dispose();
+        }
         _grid.Controls.Clear();
         _grid.ColumnStyles.Clear();
         _grid.RowStyles.Clear();
@@ -274,8 +280,10 @@ internal sealed class StartupLayoutForm : Form
         }
         _customColumns = dialog.Columns;
         _customRows = dialog.Rows;
+        _layoutControlsReady = false;
         _gridSize.Items[3] = CustomGridLabel();
         _gridSize.SelectedIndex = 3;
+        _layoutControlsReady = true;
         return true;
     }
 

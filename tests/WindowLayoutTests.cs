@@ -59,6 +59,7 @@ public sealed class WindowLayoutTests
         using var desktop = new TestDesktop();
         var screen = Screen.PrimaryScreen;
         var area = screen.WorkingArea;
+        var kept = desktop.Open("xclock", 400, 100);
         var clock = desktop.Open("xclock", 100, 100);
         var service = new WindowLayoutService(new JsonStorage());
 
@@ -67,13 +68,14 @@ public sealed class WindowLayoutTests
         Assert.Equal("Microsoft.WindowsCalculator_8wekyb3d8bbwe!App", service.StartupLayout.Slots[0].AppUserModelId);
 
         service.SaveStartupLayout(screen, 2, 2,
-            new Dictionary<int, WindowCandidate> { [1] = clock },
+            new Dictionary<int, WindowCandidate> { [0] = kept, [1] = clock },
             new Dictionary<int, Tuple<int, int>> { [1] = Tuple.Create(1, 2) });
         TestDesktop.Close(clock);
         var result = await new WindowLayoutService(new JsonStorage()).RestoreStartupLayoutAsync();
 
-        Assert.Equal(new RestoreResult(1, 0, null), result);
-        var started = new WindowLayoutService(new JsonStorage()).GetOpenWindows().Single(window => window.ProcessName == "xclock");
+        Assert.Equal(new RestoreResult(2, 0, null), result);
+        Assert.Equal(Rectangle.FromLTRB(area.Left, area.Top, area.Left + area.Width / 2, area.Top + area.Height / 2), TestDesktop.Bounds(kept));
+        var started = new WindowLayoutService(new JsonStorage()).GetOpenWindows().Single(window => window.ProcessName == "xclock" && window.Handle != kept.Handle);
         desktop.Window(TestDesktop.ProcessOf(started.Handle));
         Assert.Equal(Rectangle.FromLTRB(area.Left + area.Width / 2, area.Top, area.Right, area.Bottom), TestDesktop.Bounds(started));
     }
@@ -89,7 +91,9 @@ public sealed class WindowLayoutTests
         var grid = (TableLayoutPanel)typeof(StartupLayoutForm).GetField("_grid", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
 
         var drop = new DragEventArgs(new DataObject(clock), 0, 0, 0, DragDropEffects.Move, DragDropEffects.Move);
-        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(grid.GetControlFromPosition(1, 0), [drop]);
+        var box = grid.GetControlFromPosition(1, 0);
+        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(box, [drop]);
+        Assert.True(box.IsDisposed);
         form.AcceptButton.PerformClick();
 
         var area = Screen.PrimaryScreen.WorkingArea;
